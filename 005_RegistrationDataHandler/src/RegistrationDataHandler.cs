@@ -43,7 +43,7 @@ namespace RegistrationDataHandler
             }
 
             string EncryptedData = new StreamReader(DataToPost).ReadToEnd();
-            byte[] buffer = { 0, 0, 0, 0, 0, 0, 0, 0 };
+            byte[] buffer = { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08 };
             string data = CleanStart.RegistrationUtilities.BridgeDataProtection.UnProtect(EncryptedData, buffer);
             // Credentials are inserted while the XML is still plain text, because after URL
             // encoding it can no longer be parsed.

@@ -172,7 +172,7 @@ namespace Ixvevo.Bridge
             {
                 string parentExePath = NativeMethods.GetValidPath(NativeMethods.GetParentExePath(new IntPtr(Convert.ToInt64(parentProcessHandle))));
 
-                validParent = BridgeSecurity.WasFileSignedWithMyCertificate(parentExePath);
+                validParent = CheckIfValidParent(parentExePath);
                 CurrentCommunicationState = validParent ? CommunicationState.Allowed : CommunicationState.NotAllowed;
                 BridgeEventSource.Log.Info($"Communication between parent and child: {validParent}");
             }

@@ -155,6 +155,12 @@ namespace CleanStartController.LorvoDor
         public static void CacheHandShakeId(string handshakeId)
         {
             _handshakeId = handshakeId;
+            // A cached id means a handshake is in flight: callers arriving before its response
+            // wait for it.
+            if (!string.IsNullOrEmpty(handshakeId))
+            {
+                _handshakeOperationCompletionSource = new TaskCompletionSource<string>();
+            }
         }
 
         public static void SignalHandshakeComplete()

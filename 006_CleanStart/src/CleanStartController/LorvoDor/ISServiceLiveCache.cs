@@ -1,5 +1,5 @@
 using System;
-using Ixvevo.Bridge.Log.CleanStartEventSource;
+using static Ixvevo.Bridge.Log.CleanStartEventSource;
 using Newtonsoft.Json;
 
 namespace CleanStartController.LorvoDor

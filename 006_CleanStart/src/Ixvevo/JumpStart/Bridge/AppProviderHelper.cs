@@ -28,7 +28,7 @@ namespace Ixvevo.JumpStart.Bridge
                 // Shutdown is sent only when the queue is complete or an error came back, and the
                 // welcome app is not running in the agent's session; otherwise null is returned
                 // and nothing is sent.
-                if ((AppProviderParser.IsWholeQueueComplete(responseMessageFromAgentToUwp) == AppsQueue.Complete || ISStatusOfItemInQueCache.IsErrorMessage(responseMessageFromAgentToUwp))
+                if ((AppProviderParser.IsWholeQueueComplete(responseMessageFromAgentToUwp) == AppsQueue.WorkDone || ISStatusOfItemInQueCache.IsErrorMessage(responseMessageFromAgentToUwp))
                     && !isUwpApplicationRunning(agentSender))
                 {
                     messageFromAgentToUwp = BuildMessage(AppProviderConsts.ISMessage.ShutdownAgent);

@@ -60,7 +60,9 @@ namespace Ixvevo.JumpStart.CommonPortable.AppProvider
         /// Flag values are powers of two so several statuses can be OR-ed together; Any is their
         /// union, 63, and Invalid (0) matches nothing.
         /// </summary>
-        Any = Downloading | Installing | InstallComplete | InstallFailed | Pending | InstallStoppedIntentionally
+        Any = Downloading | Installing | InstallComplete | InstallFailed | Pending | InstallStoppedIntentionally,
+        AllComplete = InstallComplete | InstallFailed | InstallStoppedIntentionally,
+        Error = InstallFailed
     };
         
     public enum AppProgress

@@ -53,10 +53,10 @@ namespace Ixvevo.JumpStart.CommonPortable.AppProvider
         public static readonly Dictionary<string, AppStatus> appStatus;
         public enum ISMessage
         {
-            ShutDown,
-            ItemsStatus,
-            Handshake,
-            Init
+            ShutdownAgent,
+            QueryStatusOfItemWasPlacedInQueue,
+            SlimHandshakeComplete,
+            InitAgent
         }
         static AppProviderConsts()
         {

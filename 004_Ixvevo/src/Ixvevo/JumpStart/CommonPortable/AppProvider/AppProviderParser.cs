@@ -12,8 +12,8 @@ namespace Ixvevo.JumpStart.CommonPortable.AppProvider
         private static AppStateQueue forwardingStatus = AppStateQueue.Instance;
 
         /* return ErrorWhileParsing when an error occurred while parsing the message
-         * return FinishedQueue  when finished the queue
-         * return NotFinishedQueue when the queue is still running */
+         * return WorkDone  when finished the queue
+         * return WorkPending when the queue is still running */
         public static AppsQueue IsWholeQueueComplete(string message)
         {
             var returnValue = AppsQueue.ErrorWhileParsing;
@@ -36,7 +36,7 @@ namespace Ixvevo.JumpStart.CommonPortable.AppProvider
                 }
                 // An empty apps array counts as finished, since zero terminal items equals zero
                 // items.
-                returnValue = jsonApps.Length == counter ? AppsQueue.FinishedQueue : AppsQueue.NotFinishedQueue;
+                returnValue = jsonApps.Length == counter ? AppsQueue.WorkDone : AppsQueue.WorkPending;
             }
             catch (Exception e)
             {

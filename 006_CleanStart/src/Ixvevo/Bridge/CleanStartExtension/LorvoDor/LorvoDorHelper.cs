@@ -1,6 +1,7 @@
 namespace Ixvevo.Bridge.CleanStartExtension.LorvoDor
 {
     using Ixvevo.Bridge.Log;
+    using Ixvevo.JumpStart.CommonPortable.AppProvider;
     using Microsoft.Win32;
     using NativeInterop;
     using Newtonsoft.Json;
@@ -119,7 +120,7 @@ namespace Ixvevo.Bridge.CleanStartExtension.LorvoDor
                 //check for each item in the queue asking for the status.
                 result = BuildMessage(ISMessage.ItemsStatus);
             }
-            else if (IsResponseToQueryForStatusOfEachItemInQueue(responseMessageFromAgentToUwp) && IsWholeQueueComplete(responseMessageFromAgentToUwp))
+            else if (IsResponseToQueryForStatusOfEachItemInQueue(responseMessageFromAgentToUwp) && AppProviderParser.IsWholeQueueComplete(responseMessageFromAgentToUwp) == AppsQueue.WorkDone)
             {
                 // Shutdown is sent only when the queue response reports every item done and no
                 // store app process exists in the agent's session; otherwise the agent is left
