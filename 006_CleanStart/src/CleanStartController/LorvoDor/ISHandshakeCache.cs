@@ -156,11 +156,8 @@ namespace CleanStartController.LorvoDor
         {
             _handshakeId = handshakeId;
             // A cached id means a handshake is in flight: callers arriving before its response
-            // wait for it.
-            if (!string.IsNullOrEmpty(handshakeId))
-            {
-                _handshakeOperationCompletionSource = new TaskCompletionSource<string>();
-            }
+            // wait for it. An emptied id leaves nothing to wait for.
+            _handshakeOperationCompletionSource = string.IsNullOrEmpty(handshakeId) ? null : new TaskCompletionSource<string>();
         }
 
         public static void SignalHandshakeComplete()

@@ -21,9 +21,9 @@ namespace CleanStart.RegistrationUtilities
         public static Dictionary<string, ModuleState> ModuleCurrentState;
 
         /// <summary>
-        /// The running program's executable.
+        /// The running program's executable; this library's file where a native host loaded it.
         /// </summary>
-        public static string ApplicationPath => Assembly.GetEntryAssembly().Location;
+        public static string ApplicationPath => (Assembly.GetEntryAssembly() ?? typeof(ModuleHelper).Assembly).Location;
 
         public static string ApplicationDirectory => Path.GetDirectoryName(ApplicationPath);
 
