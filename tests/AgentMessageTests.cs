@@ -99,11 +99,6 @@ namespace Bridge.Tests
             Assert.Equal("", ISServiceLiveCache.GetCachedServiceLiveResponse());
             Assert.False(ISHandshakeCache.IsResponseToHandshake(HandshakeReply(handshakeId, "7.1")));
             Assert.False(ISStatusOfItemInQueCache.IsResponseToStatusOfItemInQue("{\"type\":\"data\",\"id\":\"q1\"}"));
-
-            // An error reply to the status query also ends the agent.
-            ISStatusOfItemInQueCache.CacheStatusOfItemInQueId("q2");
-            answer = AppProviderHelper.GetBridgeMessageToAgent("{\"type\":\"data\",\"id\":\"q2\",\"error\":\"busy\"}", null);
-            Assert.Equal("shutdown", FuncName(answer));
         }
 
         [Fact]
@@ -114,11 +109,15 @@ namespace Bridge.Tests
             File.Copy("/bin/sleep", storeApp);
             var agent = new ChildProcess(Process.GetCurrentProcess());
             const string finishedQueue = "{\"type\":\"data\",\"apps\":[{\"status\":\"install_complete\"}]}";
+            // An error reply to the status query that the bridge sent also ends the agent.
+            string query = AppProviderHelper.GetBridgeMessageToAgent("{\"type\":\"req\",\"funcName\":\"notification\",\"app\":{\"status\":\"install_failed\"}}", agent);
+            string errorReply = new JObject { ["type"] = "data", ["id"] = JObject.Parse(query)["id"], ["error"] = new JObject { ["code"] = 5 } }.ToString();
             using (Process running = Process.Start(storeApp, "30"))
             {
                 try
                 {
                     Assert.Null(AppProviderHelper.GetBridgeMessageToAgent(finishedQueue, agent));
+                    Assert.Null(AppProviderHelper.GetBridgeMessageToAgent(errorReply, agent));
                 }
                 finally
                 {
@@ -127,6 +126,7 @@ namespace Bridge.Tests
                     Directory.Delete(folder, true);
                 }
             }
+            Assert.Equal("shutdown", FuncName(AppProviderHelper.GetBridgeMessageToAgent(errorReply, agent)));
             Assert.Equal("shutdown", FuncName(AppProviderHelper.GetBridgeMessageToAgent(finishedQueue, agent)));
         }
 

@@ -12,11 +12,16 @@ namespace Bridge.Tests
             ISHandshakeCache.CacheHandshakeResponse("");
             ISHandshakeCache.CacheHandShakeId("h1");
             Task<string> waiting = ISHandshakeCache.GetCachedHandshakeResponse();
+            Task<string> alsoWaiting = ISHandshakeCache.GetCachedHandshakeResponse();
             await Task.Delay(50);
             Assert.False(waiting.IsCompleted);
 
+            // A new id while callers wait keeps them waiting for the response.
+            ISHandshakeCache.CacheHandShakeId("h1");
             ISHandshakeCache.CacheHandshakeResponse("{\"id\":\"h1\"}");
+            Assert.True(Task.WhenAll(waiting, alsoWaiting).Wait(5000));
             Assert.Equal("{\"id\":\"h1\"}", await waiting);
+            Assert.Equal("{\"id\":\"h1\"}", await alsoWaiting);
             Assert.Equal("{\"id\":\"h1\"}", await ISHandshakeCache.GetCachedHandshakeResponse());
 
             ISHandshakeCache.CacheHandshakeResponse("");

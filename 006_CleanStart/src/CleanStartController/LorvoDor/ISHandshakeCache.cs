@@ -131,8 +131,7 @@ namespace CleanStartController.LorvoDor
             {
                 // Callers arriving while the handshake is pending all await the same task and
                 // receive the same result.
-                await _handshakeOperationCompletionSource.Task;
-                cachedHandshakeResult = _handshakeOperationCompletionSource.Task.Result;
+                cachedHandshakeResult = await _handshakeOperationCompletionSource.Task;
                 // Clearing the source makes later calls read the cached response instead of an
                 // already finished task.
                 _handshakeOperationCompletionSource = null;
@@ -156,8 +155,16 @@ namespace CleanStartController.LorvoDor
         {
             _handshakeId = handshakeId;
             // A cached id means a handshake is in flight: callers arriving before its response
-            // wait for it. An emptied id leaves nothing to wait for.
-            _handshakeOperationCompletionSource = string.IsNullOrEmpty(handshakeId) ? null : new TaskCompletionSource<string>();
+            // wait for it, and a source they still wait on is kept. An emptied id leaves nothing
+            // to wait for.
+            if (string.IsNullOrEmpty(handshakeId))
+            {
+                _handshakeOperationCompletionSource = null;
+            }
+            else if (_handshakeOperationCompletionSource == null || _handshakeOperationCompletionSource.Task.IsCompleted)
+            {
+                _handshakeOperationCompletionSource = new TaskCompletionSource<string>();
+            }
         }
 
         public static void SignalHandshakeComplete()

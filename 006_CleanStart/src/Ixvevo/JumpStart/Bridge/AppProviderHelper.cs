@@ -19,8 +19,11 @@ namespace Ixvevo.JumpStart.Bridge
             if (AppProviderParser.IsNotificationOfItemCompleted(responseMessageFromAgentToUwp))
             {
                 // An item-completed notification is answered with a query for the status of every
-                // item in the queue.
+                // item in the queue; its id is cached so the agent's reply, or error, can be matched.
                 messageFromAgentToUwp = BuildMessage(AppProviderConsts.ISMessage.QueryStatusOfItemWasPlacedInQueue);
+
+                dynamic statusQuery = JsonConvert.DeserializeObject(messageFromAgentToUwp);
+                ISStatusOfItemInQueCache.CacheStatusOfItemInQueId(statusQuery["id"].ToString());
             }
             else if (AppProviderParser.IsResponseToQueryForStatusOfEachItemInQueue(responseMessageFromAgentToUwp)
                   || ISStatusOfItemInQueCache.IsResponseToStatusOfItemInQue(responseMessageFromAgentToUwp))
