@@ -1,6 +1,8 @@
+using CleanStart.RegistrationUtilities;
 using CleanStart.UserInfo;
 using Ixvevo.JumpStart.CommonPortable;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Xunit;
 
@@ -60,6 +62,26 @@ namespace Bridge.Tests
             Assert.False(regex.IsValidEmail("ana.example.com"));
             Assert.False(regex.IsValidEmail(new string('a', 65) + "@example.com"));
             Assert.False(regex.IsValidEmail(null));
+        }
+
+        // The interfaces are embedded interop types (TypeIdentifier), which the compiler does not
+        // let another assembly name, so they are found by name in the library.
+        static int BitsSlot(string interfaceName, string method)
+        {
+            return Marshal.GetComSlotForMethodInfo(typeof(BitsJobHelper).Assembly.GetType(interfaceName).GetMethod(method));
+        }
+
+        [Fact]
+        public void BitsMembersThatTheHelperCallsSitAtTheirNativeSlots()
+        {
+            Assert.Equal(3, BitsSlot("BackgroundCopyManager.IBackgroundCopyManager", "CreateJob"));
+            Assert.Equal(5, BitsSlot("BackgroundCopyManager.IBackgroundCopyManager", "EnumJobs"));
+            Assert.Equal(3, BitsSlot("BackgroundCopyManager.IEnumBackgroundCopyJobs", "Next"));
+            Assert.Equal(4, BitsSlot("BackgroundCopyManager.IBackgroundCopyJob", "AddFile"));
+            Assert.Equal(7, BitsSlot("BackgroundCopyManager.IBackgroundCopyJob", "Resume"));
+            Assert.Equal(8, BitsSlot("BackgroundCopyManager.IBackgroundCopyJob", "Cancel"));
+            Assert.Equal(18, BitsSlot("BackgroundCopyManager.IBackgroundCopyJob", "GetDisplayName"));
+            Assert.Equal(35, BitsSlot("BackgroundCopyManager1_5.IBackgroundCopyJob2", "SetNotifyCmdLine"));
         }
     }
 }

@@ -10,7 +10,10 @@ namespace BackgroundCopyManager
 {
     /// <summary>
     /// These COM interfaces are declared by GUID. Methods are called by vtable slot in declaration
-    /// order, so reordering or inserting members changes which native method runs.
+    /// order, so reordering or inserting members changes which native method runs. Each
+    /// _VtblGapN_1 holds the slot of one native method that is not called, and an interface lays
+
+    /// out only its own members, so a derived one holds its base's slots again.
     /// </summary>
     [ComImport]
     [Guid("37668D37-507E-4160-9316-26306D150B12")]
@@ -18,6 +21,8 @@ namespace BackgroundCopyManager
     [TypeIdentifier]
     public interface IBackgroundCopyJob
     {
+        void _VtblGap1_1();
+
         /// <summary>
         /// Each string is marshalled as a null-terminated UTF-16 pointer, as the native interface
         /// expects.
@@ -25,11 +30,20 @@ namespace BackgroundCopyManager
         [MethodImpl(MethodImplOptions.InternalCall)]
         void AddFile([In] [MarshalAs(UnmanagedType.LPWStr)] string RemoteUrl, [In] [MarshalAs(UnmanagedType.LPWStr)] string LocalName);
 
+        void _VtblGap2_1();
+        void _VtblGap3_1();
+
         [MethodImpl(MethodImplOptions.InternalCall)]
         void Resume();
 
         [MethodImpl(MethodImplOptions.InternalCall)]
         void Cancel();
+
+        void _VtblGap4_1();
+        void _VtblGap5_1();
+        void _VtblGap6_1();
+        void _VtblGap7_1();
+        void _VtblGap8_1();
 
         /// <summary>
         /// Returns the state through an out parameter. A failing HRESULT is raised as an exception
@@ -38,8 +52,23 @@ namespace BackgroundCopyManager
         [MethodImpl(MethodImplOptions.InternalCall)]
         void GetState(out BG_JOB_STATE pVal);
 
+        void _VtblGap9_1();
+        void _VtblGap10_1();
+        void _VtblGap11_1();
+
         [MethodImpl(MethodImplOptions.InternalCall)]
         void GetDisplayName([MarshalAs(UnmanagedType.LPWStr)] out string pVal);
+
+        void _VtblGap12_1();
+        void _VtblGap13_1();
+        void _VtblGap14_1();
+        void _VtblGap15_1();
+        void _VtblGap16_1();
+        void _VtblGap17_1();
+        void _VtblGap18_1();
+        void _VtblGap19_1();
+        void _VtblGap20_1();
+        void _VtblGap21_1();
 
         [MethodImpl(MethodImplOptions.InternalCall)]
         void SetNoProgressTimeout([In] uint Seconds);
@@ -56,6 +85,8 @@ namespace BackgroundCopyManager
         /// </summary>
         [MethodImpl(MethodImplOptions.InternalCall)]
         void CreateJob([In] [MarshalAs(UnmanagedType.LPWStr)] string DisplayName, [In] BG_JOB_TYPE Type, out GUID pJobId, [MarshalAs(UnmanagedType.Interface)] out IBackgroundCopyJob ppJob);
+
+        void _VtblGap1_1();
 
         [MethodImpl(MethodImplOptions.InternalCall)]
         void EnumJobs([In] uint dwFlags, [MarshalAs(UnmanagedType.Interface)] out IEnumBackgroundCopyJobs ppenum);
@@ -127,6 +158,39 @@ namespace BackgroundCopyManager1_5
     [TypeIdentifier]
     public interface IBackgroundCopyJob2 : BackgroundCopyManager.IBackgroundCopyJob
     {
+        void _VtblGap22_1();
+        void _VtblGap23_1();
+        void _VtblGap24_1();
+        void _VtblGap25_1();
+        void _VtblGap26_1();
+        void _VtblGap27_1();
+        void _VtblGap28_1();
+        void _VtblGap29_1();
+        void _VtblGap30_1();
+        void _VtblGap31_1();
+        void _VtblGap32_1();
+        void _VtblGap33_1();
+        void _VtblGap34_1();
+        void _VtblGap35_1();
+        void _VtblGap36_1();
+        void _VtblGap37_1();
+        void _VtblGap38_1();
+        void _VtblGap39_1();
+        void _VtblGap40_1();
+        void _VtblGap41_1();
+        void _VtblGap42_1();
+        void _VtblGap43_1();
+        void _VtblGap44_1();
+        void _VtblGap45_1();
+        void _VtblGap46_1();
+        void _VtblGap47_1();
+        void _VtblGap48_1();
+        void _VtblGap49_1();
+        void _VtblGap50_1();
+        void _VtblGap51_1();
+        void _VtblGap52_1();
+        void _VtblGap53_1();
+
         /// <summary>
         /// Sets a program to launch when the job's state changes, given as the program path and its
         /// parameters.

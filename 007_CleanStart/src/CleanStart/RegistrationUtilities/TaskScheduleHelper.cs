@@ -44,9 +44,9 @@ namespace CleanStart.RegistrationUtilities
             //it's admin user is how we get the dataHandler to save info into the user.
             // when the user runs it logs in and sees the message and save the data.
             string consolehandlerexe = ModuleHelper.ApplicationDirectory + "\\RegistrationDataHandler.exe";
-            // Every setting is flattened into switches for the handler. Note that ExePath is
-            // followed by a space before the value.
-            string args = arguments + " /ReminderTaskName=" + remindertaskname + " /TaskTiggerTime=" + tasktiggertime + " /RunOnlyIfNetworkAvailable=" + runonlyifnetworkavailable.ToString() + " /ExePath= " + exepath + " /Arguments=" + RegistrationConstants.CustomerRegistration;
+            // The handler's SetReminder mode, with every setting flattened into switches. Note
+            // that ExePath is followed by a space before the value.
+            string args = RegistrationConstants.SetReminder + " /ReminderTaskName=" + remindertaskname + " /TaskTiggerTime=" + tasktiggertime + " /RunOnlyIfNetworkAvailable=" + runonlyifnetworkavailable.ToString() + " /ExePath= " + exepath + " /Arguments=" + RegistrationConstants.CustomerRegistration;
             ////using a scheduled task here so the user does not need to be admin
             string taskname = GetReminderNamePerUser(remindertaskname);
             // The window is only 3 seconds, from now+2s to now+5s. It fires once, and
