@@ -28,6 +28,7 @@ namespace CleanStart.DeviceInfo
                     {
                         valueSet.Add(valuename, regKey.GetValue(valuename));
                     }
+                    regKey.Dispose();
                 }
             }
             catch (Exception e)

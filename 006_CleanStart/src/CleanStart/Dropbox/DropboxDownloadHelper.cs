@@ -35,6 +35,11 @@ namespace CleanStart.Dropbox
 
         private static SemaphoreSlim _downloadRequestSemaphore = new SemaphoreSlim(1);
 
+        /// <summary>
+        /// The only signer whose installer is started.
+        /// </summary>
+        private const string DropboxSignerName = "Dropbox, Inc";
+
         private string install_path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "DropboxInstaller.exe");
         private string _data = string.Empty;
 
@@ -187,12 +192,9 @@ namespace CleanStart.Dropbox
             }
             SendEvent("Register", "DropboxDownloadEnd");
 
-            var jsonObject = JObject.Parse(data);
-            var certificateinfo = JObject.Parse((string)jsonObject["certificateinfo"]);
-
-            string dnsName = (string)certificateinfo["dnsName"];
-            // Precondition check: Check if the packge is dropbox installer and signed by them
-            if (BridgeSecurity.IsFileTrustedAndIssuedTo(install_path, dnsName))
+            // Precondition check: Check if the packge is dropbox installer and signed by them. The
+            // signer is fixed here, not taken from the request.
+            if (BridgeSecurity.IsFileTrustedAndIssuedTo(install_path, DropboxSignerName))
             {
                 int sessionId = SessionsManager.GetSessionIdBasedOnUserName(_requestMessage.UserId);
                 if (NativeMethods2.CreateProcessElevated(install_path, "/s", sessionId))
@@ -382,6 +384,7 @@ namespace CleanStart.Dropbox
                                 return PrepareResponse(installerurl, false, "NoError", "NoError", "200");
                             }
                         }
+                        return PrepareResponse(string.Empty, true, "NetworkError", "Failed to retrieve pre authenticated download url", ((int)httpResponse.StatusCode).ToString());
                     }
                     else
                     {

@@ -80,7 +80,7 @@ namespace CleanStart.Dropbox
                 finally
                 {
                     client.Dispose();
-                    content.Dispose();
+                    content?.Dispose();
                 }
                 return response;
             });

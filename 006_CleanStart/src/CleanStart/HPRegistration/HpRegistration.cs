@@ -91,16 +91,17 @@ namespace CleanStart.HPRegistration
             }
         }
         /// <summary>
-        /// Returns "" when the key is missing or the read throws. A missing value inside an
-        /// existing key comes back as null, not "".
+        /// Returns "" when the key or the value is missing or the read throws.
         /// </summary>
         public string HKLM_GetString(string path, string key)
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
-                if (rk == null) return "";
-                return (string)rk.GetValue(key);
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(path))
+                {
+                    if (rk == null) return "";
+                    return (string)rk.GetValue(key, "");
+                }
             }
             catch { return ""; }
         }
@@ -388,11 +389,13 @@ namespace CleanStart.HPRegistration
         {
             try
             {
-                // Delete with recursive set to true throws when the staging folder is missing.
-                // Because one try covers both steps, the .rtf files are then left in place.
+                // A missing staging folder is skipped, so the .rtf files are removed all the same.
                 String GENOOBEdataPath = Environment.ExpandEnvironmentVariables(@"%programdata%\IXVEVO\IXVEVO Registration Service\Staging");
                 String OOBElocation = Environment.ExpandEnvironmentVariables(@"%WINDIR%\System32\oobe\Info");
-                System.IO.Directory.Delete(GENOOBEdataPath, true);
+                if (Directory.Exists(GENOOBEdataPath))
+                {
+                    System.IO.Directory.Delete(GENOOBEdataPath, true);
+                }
                 // Removes every .rtf file under the OOBE Info folder, including subfolders.
                 foreach (string fileTodelete in Directory.GetFiles(OOBElocation, "*.rtf", SearchOption.AllDirectories))
                 {
@@ -406,8 +409,8 @@ namespace CleanStart.HPRegistration
             }
         }
         /// <summary>
-        /// Async void: the caller cannot await this or catch its errors. The event is sent once the
-        /// token has been decrypted.
+        /// Async void: the caller cannot await this, so its errors are logged here. The event is
+        /// sent once the token has been decrypted.
         /// </summary>
         public async void SendUserRegistrationGA(string RegistrationData, string userName, string label)
         {
@@ -417,9 +420,16 @@ namespace CleanStart.HPRegistration
             string gaLabel = label;
             long gaNi = 1;
 
-            string userAuthToken = await _protectedSettings.GetTokenDecryted(userName, BridgeExtension.Message.HPBridgeMessageType.GA);
+            try
+            {
+                string userAuthToken = await _protectedSettings.GetTokenDecryted(userName, BridgeExtension.Message.HPBridgeMessageType.GA);
 
-            GAMessage.Send2(gaEvent, gaAction, gaLabel, eParameters,gaNi,userName,userAuthToken);
+                GAMessage.Send2(gaEvent, gaAction, gaLabel, eParameters,gaNi,userName,userAuthToken);
+            }
+            catch (Exception ex)
+            {
+                CleanStartEventSource.Log.CommandError("SendUserRegistrationGA", ex.Message);
+            }
         }
 
         public async void SendDeviceRegistrationGA(string RegistrationData, string userName, string label)
@@ -430,9 +440,16 @@ namespace CleanStart.HPRegistration
             string gaLabel = label;
             long gaNi = 1;
 
-            string userAuthToken = await _protectedSettings.GetTokenDecryted(userName, BridgeExtension.Message.HPBridgeMessageType.GA);
+            try
+            {
+                string userAuthToken = await _protectedSettings.GetTokenDecryted(userName, BridgeExtension.Message.HPBridgeMessageType.GA);
 
-            GAMessage.Send2(gaEvent, gaAction, gaLabel, eParameters,gaNi,userName,userAuthToken);
+                GAMessage.Send2(gaEvent, gaAction, gaLabel, eParameters,gaNi,userName,userAuthToken);
+            }
+            catch (Exception ex)
+            {
+                CleanStartEventSource.Log.CommandError("SendDeviceRegistrationGA", ex.Message);
+            }
         }
 
         /// <summary>
@@ -559,9 +576,9 @@ namespace CleanStart.HPRegistration
             XDevRegSecInfo.Attribute("operating_system_2").Value = systemInfo.OSType;
 
 
-            // Also saves an unencrypted copy of the packet at the test path whenever that
-            // directory can be created.
-            if (ModuleHelper.CreateDirectory(RegistrationConstants.PathToRegData_fortest))
+            // Also saves an unencrypted copy of the packet at the test path, but only when local
+            // files are generated for testing.
+            if (Ixvevo.Shared.AgentConstants.GenerateFiles && ModuleHelper.CreateDirectory(RegistrationConstants.PathToRegData_fortest))
             {
                 string RegData_fortest_Path = Environment.ExpandEnvironmentVariables(RegistrationConstants.PathToRegData_fortest);
                 responsePacket.Save(RegData_fortest_Path);
@@ -577,9 +594,11 @@ namespace CleanStart.HPRegistration
         {
 
             RegistryKey hklm = Registry.LocalMachine;
+            RegistryKey hpsaKey = hklm.OpenSubKey(HPSARegKeyPath, true);
+            hpsaKey?.Dispose();
             // When the parent key is missing, an existing key at the old path is preferred. If
             // that is missing too, the key is created at the new path.
-            if (hklm.OpenSubKey(HPSARegKeyPath, true) == null)
+            if (hpsaKey == null)
             {
                 RegistryKey saoptin = hklm.OpenSubKey(HPSAOptInRegKeyPathOld, true) ?? hklm.CreateSubKey(HPSAOptInRegKeyPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 using (saoptin)
@@ -611,12 +630,12 @@ namespace CleanStart.HPRegistration
 
         /// <summary>
         /// The fixed en-US culture keeps the separators the same whatever the machine locale is.
-        /// For example, 27 March 2014 at 15:05:09 gives "03-27-2014 03:05:09".
+        /// For example, 27 March 2014 at 15:05:09 gives "03-27-2014 15:05:09".
         /// </summary>
         private string DateTimeToFormattedString(DateTime dateTime)
         {
             System.Globalization.CultureInfo ci = new CultureInfo("en-US");
-            return dateTime.ToString("MM-dd-yyyy hh:mm:ss",ci);
+            return dateTime.ToString("MM-dd-yyyy HH:mm:ss",ci);
         }
 
         /// <summary>

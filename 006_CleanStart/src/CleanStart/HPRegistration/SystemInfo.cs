@@ -147,13 +147,14 @@ namespace CleanStart.HPRegistration
             try
             {
                 using (ManagementObjectSearcher objSearch = new ManagementObjectSearcher(objWmiName, objWmiQuery))
+                using (ManagementObjectCollection objCol = objSearch.Get())
                 {
-                    ManagementObjectCollection objCol = objSearch.Get();
                     // Count on a ManagementObjectCollection runs the enumeration once just to
                     // count the items.
                     if (objCol != null && objCol.Count > 0)
                     {
                         foreach (ManagementObject objManagementObject in objCol)
+                        using (objManagementObject)
                         {
                             foreach (PropertyData objPropertyData in objManagementObject.Properties)
                             {

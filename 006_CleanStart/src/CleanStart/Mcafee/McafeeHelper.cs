@@ -75,6 +75,7 @@ namespace CleanStart.Mcafee
             {
                 registryKey.SetValue(InformMcafeeRegKey, McafeeRegDataPath);
             }
+            Hcu_hklm.Dispose();
         }
 
         private static void CreateRegistrationSubsetFile()
@@ -85,7 +86,7 @@ namespace CleanStart.Mcafee
 
                 var memoryStream = new MemoryStream();
                 serializer.Serialize(memoryStream, RegistrationInfo.Instance);
-                byte[] buffer = memoryStream.GetBuffer();
+                byte[] buffer = memoryStream.ToArray();
                 string xml = Encoding.GetEncoding("utf-8").GetString(buffer);
 
                 if (!string.IsNullOrEmpty(xml))

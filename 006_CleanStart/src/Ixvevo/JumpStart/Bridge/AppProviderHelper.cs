@@ -150,6 +150,7 @@ namespace Ixvevo.JumpStart.Bridge
                     retVal = jsRegValue.ToString().Equals("0") ? false : true;
                 }
             }
+            jsRegkey?.Dispose();
             return retVal;
         }
 
@@ -172,6 +173,7 @@ namespace Ixvevo.JumpStart.Bridge
                     retVal = jsRegValue.ToString().Equals("1") ? true : false;
                 }
             }
+            jsRegkey?.Dispose();
             return retVal;
         }
 
@@ -202,6 +204,7 @@ namespace Ixvevo.JumpStart.Bridge
                     BridgeEventSource.Log.Info(string.Format("Win Reg Key {0} was not found.", "bridge.app.autolaunched"));
                 }
             }
+            jsClientRegKey?.Dispose();
         }
 
         /// <summary>
@@ -313,6 +316,8 @@ namespace Ixvevo.JumpStart.Bridge
             {
                 BridgeEventSource.Log.Warn(String.Format("Not able to find key {0}", @"SOFTWARE\HP\HP JumpStart"));
             }
+            rk?.Dispose();
+            rk32.Dispose();
 
             return value;
         }
