@@ -42,7 +42,7 @@ namespace RegistrationDataHandler
                 return;
             }
 
-            string EncryptedData = new StreamReader(DataToPost).ReadToEnd();
+            string EncryptedData = File.ReadAllText(DataToPost);
             byte[] buffer = { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08 };
             string data = CleanStart.RegistrationUtilities.BridgeDataProtection.UnProtect(EncryptedData, buffer);
             // Credentials are inserted while the XML is still plain text, because after URL

@@ -25,9 +25,12 @@ namespace RegistrationDataHandler
                 if (reminderArgs.Length > 5)
                 {
                     ReminderName = GetReminderString(reminderArgs[1].Trim(), "ReminderTaskName=");
-                    // A missing or non-numeric value sets interval to 0, because TryParse always
-                    // assigns its out argument.
-                    int.TryParse(GetReminderString(reminderArgs[2].Trim(), "TaskTiggerTime="), out interval);
+                    // A missing or non-numeric value keeps the default interval.
+                    int parsedInterval;
+                    if (int.TryParse(GetReminderString(reminderArgs[2].Trim(), "TaskTiggerTime="), out parsedInterval))
+                    {
+                        interval = parsedInterval;
+                    }
                     bool.TryParse(GetReminderString(reminderArgs[3].Trim(), "RunOnlyIfNetworkAvailable="), out RunOnlyIfNetworkAvailable);
                     chars.Clear();
                     // A path containing spaces arrives split across several arguments. Pieces are
