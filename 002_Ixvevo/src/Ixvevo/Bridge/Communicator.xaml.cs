@@ -144,8 +144,8 @@ namespace Ixvevo.Bridge
 
                         appServiceResponse = await CallAppService(messageObj["Content"].ToString(), messageObj["Source"].ToString(), messageObj["Token"].ToString(), (string)isUwpRunning);
 
-                        // CallAppService returns "Ok" for every source other than lorvodor, so
-                        // only lorvodor messages can be retried here.
+                        // CallAppService returns "Ok" for every delivered message of a source other
+                        // than lorvodor, so those are retried only when the send failed.
                         if (appServiceResponse.Equals("Ok"))
                         {
                             break;
@@ -242,7 +242,7 @@ namespace Ixvevo.Bridge
         private static async Task<string> CallAppService(string content, string source, string token, string isUwpRunning)
         {
             // Stays "Ok" unless the lorvodor branch below replaces it with the service's Status
-            // value.
+            // value, or the send fails.
             string appServiceResponseStatus = "Ok";
             try
             {
@@ -276,6 +276,7 @@ namespace Ixvevo.Bridge
             catch (Exception ex)
             {
                 BridgeEventSource.Log.Warn("Problem while sending the message to the AppService. " + ex.Message);
+                appServiceResponseStatus = "Error";
             }
             finally
             {
