@@ -24,11 +24,13 @@ namespace Bridge.Tests
             {
                 SystemInfo info = SystemInfo.Instance;
                 Assert.Equal("", info.GetSystemProperties("modelnumber"));
+                Assert.Null(RegistryHelpers.GetRegistryValue(Ixvevo, "modelnumber"));
 
                 registry.Set(MellaDor, "modelnumber", "m-old");
                 Assert.Equal("m-old", info.GetSystemProperties("modelnumber"));
                 registry.Set(Ixvevo, "modelnumber", "m-new");
                 Assert.Equal("m-new", info.GetSystemProperties("modelnumber"));
+                Assert.Equal("m-new", RegistryHelpers.GetRegistryValue(Ixvevo, "modelnumber"));
                 registry.Set(IxvevoWow, "modelnumber", "m-wow");
                 Assert.Equal("m-wow", info.GetSystemProperties("modelnumber"));
 

@@ -40,9 +40,11 @@ namespace CleanStart.RegistrationUtilities
 
         public static object GetRegistryValue(string keyPath, string keyName)
         {
-            // A missing key makes GetRegistryKey return null, and this call then throws. A missing
-            // value name returns null.
-            return GetRegistryKey(keyPath).GetValue(keyName);
+            // A missing key or value name returns null.
+            using (RegistryKey key = GetRegistryKey(keyPath))
+            {
+                return key?.GetValue(keyName);
+            }
         }
     }
 }

@@ -72,7 +72,10 @@ namespace CleanStart.RegistrationUtilities
             {
                 // This is true only when the current token is elevated. Under UAC, an admin
                 // account running unelevated returns false.
-                return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+                using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+                {
+                    return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
+                }
             }
 
         }
@@ -152,7 +155,11 @@ namespace CleanStart.RegistrationUtilities
                     td.Settings.StopIfGoingOnBatteries = false;
                     // With logon type None and no password, the task runs under this account's
                     // identity.
-                    string trigUserId = WindowsIdentity.GetCurrent().Name;
+                    string trigUserId;
+                    using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+                    {
+                        trigUserId = identity.Name;
+                    }
                     td.Triggers.Add(trigger);
                     td.Actions.Add(action);
                     // CreateOrUpdate overwrites a task of the same name, so calling this again
@@ -177,7 +184,10 @@ namespace CleanStart.RegistrationUtilities
 
             // The SID suffix keeps each user's task distinct in the shared root folder. For
             // example, "Reminder" becomes "Reminder-S-1-5-21-…".
-            return namePrefix + "-" + WindowsIdentity.GetCurrent().User.ToString();
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+            {
+                return namePrefix + "-" + identity.User.ToString();
+            }
         }
 
         public static void DeleteTask(string ReminderTaskName)
