@@ -8,7 +8,7 @@ namespace Ixvevo.Shared
         /// <summary>
         /// Has no colons or slashes, so a formatted date can be placed in a file name.
         /// </summary>
-        public const string DateFormat = "yyyy-MM-dd hh-mm-ss-fffff";
+        public const string DateFormat = "yyyy-MM-dd HH-mm-ss-fffff";
 
         /// <summary>
         /// The %...% token must be expanded before use; the trailing backslash lets a file name be
