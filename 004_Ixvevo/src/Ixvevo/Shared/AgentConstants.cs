@@ -3,10 +3,9 @@ namespace Ixvevo.Shared
     public sealed class AgentConstants
     {
         /// <summary>
-        /// hh is the 12-hour clock with no AM/PM marker, so names written twelve hours apart carry
-        /// the same time part.
+        /// HH is the 24-hour clock, so names written twelve hours apart differ and sort in order.
         /// </summary>
-        public const string DateFormat = "yyyy-MM-dd hh-mm-ss-fffff";
+        public const string DateFormat = "yyyy-MM-dd HH-mm-ss-fffff";
         public const string PathToBridgeFiles = @"%programfiles(x86)%\HP\HP JumpStart Bridge\output\";
         /// <summary>
         /// In each file-name pattern, {0} and {1} are filled by string.Format. The files live under

@@ -28,7 +28,7 @@ namespace Ixvevo.JumpStart.CommonPortable.AppProvider
 #pragma warning disable CA1310
                     // Only these three statuses are terminal; any other value, including a missing
                     // one, keeps the queue running.
-                    if (app.Equals("install_complete") || app.Equals("install_failed") || app.Equals("install_stopped_intentionally"))
+                    if (app == "install_complete" || app == "install_failed" || app == "install_stopped_intentionally")
 #pragma warning restore CA1310
                     {
                         counter++;
