@@ -25,11 +25,9 @@ namespace Ixvevo.JumpStart.CommonPortable.AppProvider
                 int counter = 0;
                 foreach (string app in jsonApps)
                 {
-#pragma warning disable CA1310
                     // Only these three statuses are terminal; any other value, including a missing
                     // one, keeps the queue running.
                     if (app == "install_complete" || app == "install_failed" || app == "install_stopped_intentionally")
-#pragma warning restore CA1310
                     {
                         counter++;
                     }
