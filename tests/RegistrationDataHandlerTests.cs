@@ -45,7 +45,7 @@ namespace Bridge.Tests
             // A copy of the handler whose settings point at the stand-in.
             string app = Path.Combine(_root, "app");
             Directory.CreateDirectory(app);
-            string built = Path.Combine(repository, "005_RegistrationDataHandler", "bin", configuration, "net48");
+            string built = Path.Combine(repository, "RegistrationDataHandler", "bin", configuration, "net48");
             foreach (string file in Directory.GetFiles(built))
             {
                 File.Copy(file, Path.Combine(app, Path.GetFileName(file)));
