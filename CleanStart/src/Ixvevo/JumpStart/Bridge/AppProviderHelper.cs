@@ -6,6 +6,7 @@ using CleanStartController.LorvoDor;
 using Windows.Foundation.Collections;
 using Ixvevo.Bridge.Log;
 using Ixvevo.JumpStart.CommonPortable.AppProvider;
+using Ixvevo.JumpStart.Portable;
 
 namespace Ixvevo.JumpStart.Bridge
 {
@@ -14,15 +15,15 @@ namespace Ixvevo.JumpStart.Bridge
 
         public static string GetBridgeMessageToAgent(string responseMessageFromAgentToUwp, ChildProcess agentSender)
         {
-            string messageFromAgentToUwp = null;
+            string messageToAgent = null;
 
             if (AppProviderParser.IsNotificationOfItemCompleted(responseMessageFromAgentToUwp))
             {
                 // An item-completed notification is answered with a query for the status of every
                 // item in the queue; its id is cached so the agent's reply, or error, can be matched.
-                messageFromAgentToUwp = BuildMessage(AppProviderConsts.ISMessage.QueryStatusOfItemWasPlacedInQueue);
+                messageToAgent = BuildMessage(AppProviderConsts.ISMessage.QueryStatusOfItemWasPlacedInQueue);
 
-                dynamic statusQuery = JsonConvert.DeserializeObject(messageFromAgentToUwp);
+                dynamic statusQuery = JsonConvert.DeserializeObject(messageToAgent);
                 ISStatusOfItemInQueCache.CacheStatusOfItemInQueId(statusQuery["id"].ToString());
             }
             else if (AppProviderParser.IsResponseToQueryForStatusOfEachItemInQueue(responseMessageFromAgentToUwp)
@@ -34,7 +35,7 @@ namespace Ixvevo.JumpStart.Bridge
                 if ((AppProviderParser.IsWholeQueueComplete(responseMessageFromAgentToUwp) == AppsQueue.WorkDone || ISStatusOfItemInQueCache.IsErrorMessage(responseMessageFromAgentToUwp))
                     && !isUwpApplicationRunning(agentSender))
                 {
-                    messageFromAgentToUwp = BuildMessage(AppProviderConsts.ISMessage.ShutdownAgent);
+                    messageToAgent = BuildMessage(AppProviderConsts.ISMessage.ShutdownAgent);
 
                     // After shutdown every cached handshake, service-live, init and queue-status
                     // value is reset to empty, so the next agent session starts with no stale ids
@@ -70,19 +71,19 @@ namespace Ixvevo.JumpStart.Bridge
 
                     // Versions compare part by part, so 3.10.0 is newer than 3.9.5; an equal
                     // version is accepted.
-                    if (((IComparable<Version>)currentAgentVersion).CompareTo(minRequiredAgentVersion) >= 0)
+                    if (currentAgentVersion.CompareTo(minRequiredAgentVersion) >= 0)
                     {
-                        BridgeEventSource.Log.Info(String.Format("Invoking slimhandshake-Init"));
-                        messageFromAgentToUwp = BuildMessage(AppProviderConsts.ISMessage.InitAgent);
+                        BridgeEventSource.Log.Info("Invoking slimhandshake-Init");
+                        messageToAgent = BuildMessage(AppProviderConsts.ISMessage.InitAgent);
 
-                        dynamic agentMessage = JsonConvert.DeserializeObject(messageFromAgentToUwp);
+                        dynamic agentMessage = JsonConvert.DeserializeObject(messageToAgent);
                         // The id of the init message just built is cached so the agent's reply can
                         // later be matched by ISInitCache.IsResponseToInit.
                         ISInitCache.CacheInitId(agentMessage["id"].ToString());
                     }
                     else
                     {
-                        BridgeEventSource.Log.Info(String.Format("Agent too old to support slimhandshake"));
+                        BridgeEventSource.Log.Info("Agent too old to support slimhandshake");
                     }
                 }
 
@@ -99,7 +100,7 @@ namespace Ixvevo.JumpStart.Bridge
                 ISInitCache.CacheInitResponse(responseMessageFromAgentToUwp);
             }
 
-            return messageFromAgentToUwp;
+            return messageToAgent;
         }
 
         /// <summary>
@@ -112,10 +113,10 @@ namespace Ixvevo.JumpStart.Bridge
             switch (message)
             {
                 case AppProviderConsts.ISMessage.ShutdownAgent:
-                    AppProviderParser.CreateSimpleMessage(ref agentQueueMessage, "shutdown");
+                    AppProviderParser.CreateSimpleMessage(ref agentQueueMessage, AppProviderConsts.CommandShutdown);
                     break;
                 case AppProviderConsts.ISMessage.QueryStatusOfItemWasPlacedInQueue:
-                    AppProviderParser.CreateSimpleMessage(ref agentQueueMessage, "statusOfItemsInTheQueue");
+                    AppProviderParser.CreateSimpleMessage(ref agentQueueMessage, AppProviderConsts.CommandStatusOfQueue);
                     break;
                 case AppProviderConsts.ISMessage.SlimHandshakeComplete:
                     AppProviderParser.CreateHandshakeMessage(ref agentQueueMessage, GetCycleCodeFromRegistry(), GetEnvironment());
@@ -127,8 +128,7 @@ namespace Ixvevo.JumpStart.Bridge
 
             }
 
-            string jsonMessage = JsonConvert.SerializeObject(agentQueueMessage);
-            return jsonMessage;
+            return JsonConvert.SerializeObject(agentQueueMessage);
         }
 
         /// <summary>
@@ -139,15 +139,15 @@ namespace Ixvevo.JumpStart.Bridge
         {
             bool retVal = true; // default to true so that we don't trigger an incorrect app launch
 
-            RegistryKey jsRegkey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\HP\HP JumpStart", false);
+            RegistryKey jsRegkey = Registry.LocalMachine.OpenSubKey(GeneralConstants.JumpStartRegistryKeyPath, false);
 
             if (jsRegkey != null)
             {
-                object jsRegValue = jsRegkey.GetValue("bridge.app.autolaunched");
+                object jsRegValue = jsRegkey.GetValue(GeneralConstants.WinRegistryBridgeAppAutoLaunched);
 
                 if (jsRegValue != null)
                 {
-                    retVal = jsRegValue.ToString().Equals("0") ? false : true;
+                    retVal = !jsRegValue.ToString().Equals("0");
                 }
             }
             jsRegkey?.Dispose();
@@ -162,15 +162,15 @@ namespace Ixvevo.JumpStart.Bridge
         {
             bool retVal = true; // default to true because this is the default behaviour of the app
 
-            RegistryKey jsRegkey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\HP\HP JumpStart", false);
+            RegistryKey jsRegkey = Registry.LocalMachine.OpenSubKey(GeneralConstants.JumpStartRegistryKeyPath, false);
 
             if (jsRegkey != null)
             {
-                object jsRegValue = jsRegkey.GetValue("bridge.app.autolaunchenabled");
+                object jsRegValue = jsRegkey.GetValue(GeneralConstants.WinRegistryBridgeAutoLaunchEnabled);
 
                 if (jsRegValue != null)
                 {
-                    retVal = jsRegValue.ToString().Equals("1") ? true : false;
+                    retVal = jsRegValue.ToString().Equals("1");
                 }
             }
             jsRegkey?.Dispose();
@@ -185,23 +185,23 @@ namespace Ixvevo.JumpStart.Bridge
         {
             // This opens the key writable in the process's default registry view, unlike
             // GetValueFromRegistry, which always reads the 32-bit view.
-            RegistryKey jsClientRegKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\HP\HP JumpStart", true);
+            RegistryKey jsClientRegKey = Registry.LocalMachine.OpenSubKey(GeneralConstants.JumpStartRegistryKeyPath, true);
             object currentAutoLaunchedData;
 
             if (jsClientRegKey != null)
             {
-                currentAutoLaunchedData = jsClientRegKey.GetValue("bridge.app.autolaunched");
+                currentAutoLaunchedData = jsClientRegKey.GetValue(GeneralConstants.WinRegistryBridgeAppAutoLaunched);
 
                 if (currentAutoLaunchedData != null)
                 {
                     // App launched
-                    int newValue = (int)1;
-                    jsClientRegKey.SetValue("bridge.app.autolaunched", newValue);
-                    BridgeEventSource.Log.Info(string.Format("{0} updated from {1} to {2}", "bridge.app.autolaunched", currentAutoLaunchedData.ToString(), newValue));
+                    int newValue = 1;
+                    jsClientRegKey.SetValue(GeneralConstants.WinRegistryBridgeAppAutoLaunched, newValue);
+                    BridgeEventSource.Log.Info(string.Format("{0} updated from {1} to {2}", GeneralConstants.WinRegistryBridgeAppAutoLaunched, currentAutoLaunchedData.ToString(), newValue));
                 }
                 else
                 {
-                    BridgeEventSource.Log.Info(string.Format("Win Reg Key {0} was not found.", "bridge.app.autolaunched"));
+                    BridgeEventSource.Log.Info(string.Format("Win Reg Key {0} was not found.", GeneralConstants.WinRegistryBridgeAppAutoLaunched));
                 }
             }
             jsClientRegKey?.Dispose();
@@ -242,7 +242,7 @@ namespace Ixvevo.JumpStart.Bridge
         {
             string environment = string.Empty;
             // The cast throws if the value is stored as a non-string type such as a DWORD.
-            string registryValue = (string)GetValueFromRegistry("bridge.app.environment");
+            string registryValue = (string)GetValueFromRegistry(GeneralConstants.WinRegistryBridgeAppEnvironment);
 
             if (!String.IsNullOrEmpty(registryValue))
             {
@@ -262,7 +262,7 @@ namespace Ixvevo.JumpStart.Bridge
         private static bool GetDiscovery()
         {
             bool discovery = true;
-            Object registryValue = GetValueFromRegistry("bridge.app.discovery");
+            Object registryValue = GetValueFromRegistry(GeneralConstants.WinRegistryBridgeAppDiscovery);
 
             if (registryValue != null)
             {
@@ -280,7 +280,7 @@ namespace Ixvevo.JumpStart.Bridge
         {
             // Note: value returned from registry can be null.
             string agentMinSupportedVersion = null;
-            Object registryValue = GetValueFromRegistry("bridge.app.minagentversion");
+            Object registryValue = GetValueFromRegistry(GeneralConstants.WinRegistryBridgeAppAgentMinVersion);
 
             if (registryValue != null)
             {
@@ -297,7 +297,7 @@ namespace Ixvevo.JumpStart.Bridge
             // Always reads the 32-bit registry view, so on 64-bit Windows the values come from the
             // WOW6432Node branch.
             RegistryKey rk32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-            RegistryKey rk = rk32.OpenSubKey(@"SOFTWARE\HP\HP JumpStart");
+            RegistryKey rk = rk32.OpenSubKey(GeneralConstants.JumpStartRegistryKeyPath);
 
             if (rk != null)
             {
@@ -309,12 +309,12 @@ namespace Ixvevo.JumpStart.Bridge
                 }
                 else
                 {
-                    BridgeEventSource.Log.Warn(String.Format("Not able to find \"{0}\" in {1}", nameOfValue, @"SOFTWARE\HP\HP JumpStart"));
+                    BridgeEventSource.Log.Warn(String.Format("Not able to find \"{0}\" in {1}", nameOfValue, GeneralConstants.JumpStartRegistryKeyPath));
                 }
             }
             else
             {
-                BridgeEventSource.Log.Warn(String.Format("Not able to find key {0}", @"SOFTWARE\HP\HP JumpStart"));
+                BridgeEventSource.Log.Warn(String.Format("Not able to find key {0}", GeneralConstants.JumpStartRegistryKeyPath));
             }
             rk?.Dispose();
             rk32.Dispose();
