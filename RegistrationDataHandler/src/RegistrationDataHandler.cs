@@ -218,7 +218,6 @@ namespace RegistrationDataHandler
                         // Create Task to send Registration data after time
                         Ixvevo.Bridge.Log.BridgeEventSource.Log.Info(" - Registration Packet Queued using TaskSchedule");
 
-                        int TaskTiggerTime = global::RegistrationDataHandler.Properties.Settings.Default.MaxNoOfRetryToPostData;
                         string SchedulerName = CleanStart.RegistrationUtilities.RegistrationConstants.RegistrationTaskReminderName;
                         int Interval = global::RegistrationDataHandler.Properties.Settings.Default.RegistrationDelayTimer;
                        

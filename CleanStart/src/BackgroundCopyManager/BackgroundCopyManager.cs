@@ -12,7 +12,6 @@ namespace BackgroundCopyManager
     /// These COM interfaces are declared by GUID. Methods are called by vtable slot in declaration
     /// order, so reordering or inserting members changes which native method runs. Each
     /// _VtblGapN_1 holds the slot of one native method that is not called, and an interface lays
-
     /// out only its own members, so a derived one holds its base's slots again.
     /// </summary>
     [ComImport]

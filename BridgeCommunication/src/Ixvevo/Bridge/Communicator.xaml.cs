@@ -45,20 +45,20 @@ namespace Ixvevo.Bridge
         private void Communicator_Startup(object sender, System.Windows.StartupEventArgs e)
         {
             string[] args = e.Args;
-            string cmdArgParam1 = string.Empty;
-            string cmdArgParam2 = string.Empty;
+            string pipeInHandle = string.Empty;
+            string pipeOutHandle = string.Empty;
 
             // Each argument is expected as "name:value", with the in-pipe handle first and the
             // out-pipe handle second. Only the text between the first and second colon is kept.
             // This runs outside the try below.
-            cmdArgParam1 = args[0].Split(':')[1];
-            cmdArgParam2 = args[1].Split(':')[1];
+            pipeInHandle = args[0].Split(':')[1];
+            pipeOutHandle = args[1].Split(':')[1];
 
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
             try
             {
-                SetupPipes(cmdArgParam1, cmdArgParam2);
+                SetupPipes(pipeInHandle, pipeOutHandle);
             }
             catch (Exception ex)
             {
@@ -131,7 +131,7 @@ namespace Ixvevo.Bridge
                     // it.
                     var attemptsSoFar = 0;
                     string appServiceResponse = string.Empty;
-                    object isUwpRunning = null;
+                    string isUwpRunning = null;
 
                     do
                     {
@@ -142,7 +142,7 @@ namespace Ixvevo.Bridge
                             isUwpRunning = messageObj["isUwpRunning"].ToString();
                         }
 
-                        appServiceResponse = await CallAppService(messageObj["Content"].ToString(), messageObj["Source"].ToString(), messageObj["Token"].ToString(), (string)isUwpRunning);
+                        appServiceResponse = await CallAppService(messageObj["Content"].ToString(), messageObj["Source"].ToString(), messageObj["Token"].ToString(), isUwpRunning);
 
                         // CallAppService returns "Ok" for every delivered message of a source other
                         // than lorvodor, so those are retried only when the send failed.

@@ -2,7 +2,6 @@ using Ixvevo.Bridge.Log;
 using CleanStart.RegistrationUtilities;
 using Newtonsoft.Json;
 using System;
-using System.IO;
 using Windows.Foundation.Collections;
 
 
@@ -16,7 +15,6 @@ namespace CleanStart.DeviceInfo
 
             try
             {
-                MemoryStream memoryStream = new MemoryStream();
                 var regKey = RegistryHelpers.GetRegistryKey(@"SOFTWARE\IXVEVO\System Properties");
                 if (regKey == null)
                 {

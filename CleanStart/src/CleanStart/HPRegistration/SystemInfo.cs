@@ -493,7 +493,7 @@ namespace CleanStart.HPRegistration
             {
                 if (String.IsNullOrEmpty(_brand))
                 {
-                    _brand = _brand = GetSystemProperties(REG_VALUENAME_BRAND);
+                    _brand = GetSystemProperties(REG_VALUENAME_BRAND);
                 }
                 return _brand;
             }

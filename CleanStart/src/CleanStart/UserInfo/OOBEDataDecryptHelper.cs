@@ -25,7 +25,7 @@ namespace CleanStart.UserInfo
         public static bool LoadCheckBoxFile(XmlDocument CheckBoxDoc)
         {
             //Set file path
-            string filePath = Environment.ExpandEnvironmentVariables(OOBE_Data_Folder) + "\\" + "userchoices.xml";
+            string filePath = Environment.ExpandEnvironmentVariables(OOBE_Data_Folder) + "\\" + FILE_NAME_CHECKBOX_DATA;
 
             try
             {
@@ -73,13 +73,12 @@ namespace CleanStart.UserInfo
 
                     IntPtr hPublicKey = IntPtr.Zero;
 
-                    string oobeBlobFilePath = oobeBlobPath;
-                    CleanStartEventSource.Log.Info("DecryptToPlainText1 - " + oobeBlobFilePath);
+                    CleanStartEventSource.Log.Info("DecryptToPlainText1 - " + oobeBlobPath);
 
                     if (Crypto32.CryptImportKey(hCryptProv, bKeyBlob, publicKeySize, IntPtr.Zero, 0, ref hPublicKey))
                     {
                         byte[] sessionKeyBlob = null;
-                        int sessionKeyBlobSize = ReadFileToBytesArray(oobeBlobFilePath + "\\" + FILE_NAME_SESSION_KEY,
+                        int sessionKeyBlobSize = ReadFileToBytesArray(oobeBlobPath + "\\" + FILE_NAME_SESSION_KEY,
                             ref sessionKeyBlob);
                         if (sessionKeyBlobSize > 0)
                         {
@@ -89,7 +88,7 @@ namespace CleanStart.UserInfo
                             {
                                 byte[] userDataBlob = null;
                                 //Then, decrypt container
-                                int userDataBlobSize = ReadFileToBytesArray(oobeBlobFilePath + "\\" + FILE_NAME_OOBE_DATA,
+                                int userDataBlobSize = ReadFileToBytesArray(oobeBlobPath + "\\" + FILE_NAME_OOBE_DATA,
                                     ref userDataBlob);
                                 if (userDataBlobSize > 0)
                                 {
@@ -244,8 +243,7 @@ namespace CleanStart.UserInfo
                         bytesInBuffer -= bytesRead;
                     }
 
-                    bytesInBuffer = blob.Length;
-                    return bytesInBuffer;
+                    return blob.Length;
                 }
             }
             catch (System.Security.SecurityException e)
@@ -275,12 +273,10 @@ namespace CleanStart.UserInfo
         {
             string plainText = null;
 
-            var hTestKey2 = hPrvKey;
-
             byte[] data = new byte[userDataLength];
             Buffer.BlockCopy(userData, 0, data, 0, userDataLength);
             int dataSize = userDataLength;
-            if (Crypto32.CryptDecrypt(hTestKey2, IntPtr.Zero, true, 0, data, ref dataSize))
+            if (Crypto32.CryptDecrypt(hPrvKey, IntPtr.Zero, true, 0, data, ref dataSize))
             {
                 byte[] temp = new byte[dataSize];
                 Buffer.BlockCopy(data, 0, temp, 0, dataSize);

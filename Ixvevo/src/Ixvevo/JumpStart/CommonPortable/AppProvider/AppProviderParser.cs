@@ -149,7 +149,7 @@ namespace Ixvevo.JumpStart.CommonPortable.AppProvider
             if (filterIncrement == 0)
             {
                 // With no increment, only a progress of -1 is forwarded.
-                return currentProgress == -1;
+                return currentProgress == (int)AppProgress.NotSet;
             }
             if (previousProgress >= 0)
             {
